@@ -30,7 +30,7 @@ namespace CyreZo
 		/// <summary>
 		/// Zero means success; every other value names the step that failed.
 		/// </summary>
-		Success=0,
+		SUCCESS=0,
 		Failure=1,
 		InvalidArgument=2,
 		OpenFailed=3,
