@@ -250,8 +250,9 @@ namespace CyreZo
                 {
                     ResumeProcess();
                 }
-                //Start the thread if it has not been started yet.
-				if (threadNDIS.ThreadState == ThreadState.Unstarted)
+                //Start the thread if it has not been started yet. The thread is a background one,
+                //so its state holds the Unstarted bit beside Background.
+				if ((threadNDIS.ThreadState & ThreadState.Unstarted) != 0)
 					threadNDIS.Start();
             }
             catch (Exception ex)
@@ -320,6 +321,7 @@ namespace CyreZo
 			try
 			{
 				IntPtr APListPtr =  IntPtr.Zero;
+				IntPtr APListStart;
 				int uintSize;
 				NDISStatus ndisStatus;
 				AccessPointList accesspointlist;
@@ -328,6 +330,7 @@ namespace CyreZo
 				{
 					ndisStatus = NDISApi.WLANGetAPList(out APListPtr, out uintSize);
 				}
+				APListStart = APListPtr;
 
 				this.bugHandler.Log(LogInfoLevel.DEBUGINFO, "Get list of AP : "+uintSize.ToString(), "NDIS");
 				if(ndisStatus == NDISStatus.SUCCESS)
@@ -449,16 +452,14 @@ namespace CyreZo
 
 
 
-							// Each record is freed and the pointer advanced by one record size, so
-							// after the loop APListPtr no longer points at the start of the block
-							// the driver returned. The free below then receives the advanced
-							// address whenever uintSize is greater than zero.
+							// Each record is freed and the pointer advanced by one record size;
+							// APListStart keeps the start of the block for the free below.
 							Marshal.DestroyStructure(APListPtr,typeof(AccessPointList));
 
-							// Walks the native array one record at a time. The Int32 cast assumes
-							// a 32-bit address space. For example, a block at 0x1000 with a
-							// 100-byte record gives 0x1064 for the second entry.
-							APListPtr = (IntPtr)((Int32)APListPtr + Marshal.SizeOf(accesspointlist));		
+							// Walks the native array one record at a time, in 64-bit arithmetic.
+							// For example, a block at 0x1000 with a 100-byte record gives 0x1064
+							// for the second entry.
+							APListPtr = (IntPtr)((Int64)APListPtr + Marshal.SizeOf(accesspointlist));		
 						}
 					}
 					catch (Exception ex)
@@ -468,8 +469,8 @@ namespace CyreZo
 				}
 				else
 					this.bugHandler.Log(LogInfoLevel.DEBUGINFO, "Network scan result : " +ndisStatus.ToString(), "CyreZo");
-				if(APListPtr != IntPtr.Zero)
-					Marshal.FreeCoTaskMem(APListPtr);
+				if(APListStart != IntPtr.Zero)
+					Marshal.FreeCoTaskMem(APListStart);
 				APListPtr =  IntPtr.Zero;
 			}
 			catch (Exception ex)
@@ -527,7 +528,7 @@ namespace CyreZo
 
 				int iNoOfEntry = Marshal.ReadInt32(hBuffer);   // # of rows in the table
 				// The table begins with a 4-byte row count, followed by the MIB_IFROW rows.
-				int iFirstRow  = 4+(Int32)hBuffer;
+				Int64 iFirstRow  = 4+(Int64)hBuffer;
 
 				MIB_IFROW[] ifRow = new MIB_IFROW[iNoOfEntry];
 
@@ -770,7 +771,7 @@ namespace CyreZo
 						this.prevConnections[i].DevDescription = ndisdevice.DeviceDescription;
 
 						Marshal.DestroyStructure(ndisDeviceHandle,typeof(NDISDevice));
-						ndisDeviceHandle = (IntPtr)((Int32)ndisDeviceHandle + Marshal.SizeOf(typeof(NDISDevice)));
+						ndisDeviceHandle = (IntPtr)((Int64)ndisDeviceHandle + Marshal.SizeOf(typeof(NDISDevice)));
 
 						try
 						{
@@ -1215,9 +1216,9 @@ namespace CyreZo
 		{
 			get
 			{
-				// Always reports unassociated, and the setter ignores its value. The real state is
-				// kept in currentNetwork.State.
-				return NetworkStateType.stateUnassociated;
+				// The state of the current network, unassociated when there is none. The setter
+				// ignores its value.
+				return this.currentNetwork != null ? this.currentNetwork.State : NetworkStateType.stateUnassociated;
 			}
 			set
 			{
@@ -1537,10 +1538,6 @@ namespace CyreZo
 							// start polling now 
 							this.startThread();
 							this.bugHandler.Log(LogInfoLevel.DEBUGINFO, "Beginning thread...", "CyreZo");
-							// startThread has already started an unstarted thread, so on a first
-							// open this second Start throws ThreadStateException. That exception
-							// leads to the catch, which raises error 10002.
-							this.threadNDIS.Start();
 
 							isReady = isOpened = true;
 
@@ -1648,10 +1645,8 @@ namespace CyreZo
 			
 			try
 			{
-				isPaused = true;
-				// isPaused is already true before Suspend, so the method reports true even if
-				// Suspend throws.
 				this.threadNDIS.Suspend();
+				isPaused = true;
 			}
 			catch (Exception ex)
 			{
