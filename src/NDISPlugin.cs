@@ -193,7 +193,8 @@ namespace CyreZo
 										MACAddress = "";
 										GetConnectedAPAddress(ref MACAddress);
 										
-										if(MACAddress.Trim() == "")
+										// currentNetwork is null once the zero-bar check above has disconnected.
+										if(currentNetwork != null && MACAddress.Trim() == "")
 											Disconnect();
 									}
 								}
@@ -1610,10 +1611,13 @@ namespace CyreZo
 							this.bugHandler.Log(ex, "CyreZo");
 						}
                     
-						// The event is closed after the thread has been told to stop. Because of
-						// that, a later OpenDevice on this instance cannot wait on it.
+						// The event is closed after the thread has been told to stop; a new event
+						// and thread let a later OpenDevice on this instance poll again.
 						if(this.shutdownDevice != null)
 							this.shutdownDevice.Close();
+						this.shutdownDevice = new ManualResetEvent(false);
+						this.threadNDIS = new System.Threading.Thread(new System.Threading.ThreadStart(this.RunNDISProcesses));
+						this.threadNDIS.IsBackground = true;
 						// close the open NDIS device
 						
 						NDISApi.WLANCloseDevHandle();

@@ -98,7 +98,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void CloseReportsNoNetworksAndGivesOtherCardsTheirNetworkBack()
+		public void CloseReportsNoNetworksGivesOtherCardsTheirNetworkBackAndLetsTheDeviceOpenAgain()
 		{
 			using (PluginWorld world = new PluginWorld())
 			{
@@ -110,6 +110,10 @@ namespace Tests
 
 				world.WaitFor("NetworksAutoScanned", 11003, networks => networks == null);
 				Assert.Contains(PluginWorld.OtherCard, PluginWorld.AssociatedCards());
+				world.Clear();
+
+				Assert.True(world.Plugin.OpenDevice());
+				world.WaitFor("NetworksAutoScanned", 11003, networks => networks is Network[]);
 			}
 		}
 	}
