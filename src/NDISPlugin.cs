@@ -65,8 +65,6 @@ namespace CyreZo
 				SignalStrengthType oldStrength = enNewStrength = SignalStrengthType.signalZeroBars;
 				int sent=0, recd=0;
 
-				int loopCounter=0;
-
 				// Polls once a second until shutdownDevice is set. The whole body runs under
 				// lock(this), so Connect, Disconnect and the scans cannot run in the middle of a
 				// poll.
@@ -76,7 +74,6 @@ namespace CyreZo
 					{
 						try
 						{
-							loopCounter++;
 							if (isReady && Enabled)
 							{ 
                                 // currentNetwork is null whenever the connected AP's MAC was not
@@ -347,9 +344,6 @@ namespace CyreZo
 							Marshal.PtrToStructure(APListPtr,accesspointlist);
 
 							networks[i] = new WLANNetwork();
-							// The second allocation replaces the first, so only one WLANNetwork
-							// per slot is kept.
-							networks[i] = new WLANNetwork();
 							networks[i].TypeOfNetwork = NetworkType.typeWireless;
 							networks[i].VolumeUnit = "Packets";
                             networks[i].State = NetworkStateType.stateUnassociated;
@@ -472,7 +466,6 @@ namespace CyreZo
 					this.bugHandler.Log(LogInfoLevel.DEBUGINFO, "Network scan result : " +ndisStatus.ToString(), "CyreZo");
 				if(APListStart != IntPtr.Zero)
 					Marshal.FreeCoTaskMem(APListStart);
-				APListPtr =  IntPtr.Zero;
 			}
 			catch (Exception ex)
 			{
@@ -535,7 +528,6 @@ namespace CyreZo
 
 				ASCIIEncoding enc = new ASCIIEncoding();
 				
-				uintRecd = uintSent = 0;
 				for (int iIndex =0; iIndex < iNoOfEntry; iIndex++)
 				{ 	
 					ifRow[iIndex] = (MIB_IFROW)Marshal.PtrToStructure((IntPtr)iFirstRow, typeof(MIB_IFROW));
@@ -559,8 +551,6 @@ namespace CyreZo
 				}
 								
 				Marshal.FreeHGlobal(hBuffer);
-
-				ifRow = null;
 			}
 			catch(Exception ex)
 			{
@@ -577,7 +567,6 @@ namespace CyreZo
             try
             {
                 uint intSent, intRecd;
-                intRecd = intSent = 0;
 
                 getIfTable(this.device.DescriptiveName, out intSent, out intRecd);
 
@@ -758,10 +747,6 @@ namespace CyreZo
                     // The list holds every enumerated device. Devices that were not opened keep a
                     // null or empty SSID, so connectPreviousCons skips them.
                     this.prevConnections = new ConnectedNIC[numOfDevices];
-
-					//structure pointer 
-					IntPtr structHandle =  new IntPtr();
-					structHandle =  ndisDeviceHandle;
 
 					for(i=0; i<prevConnections.Length; i++)
 					{
@@ -982,7 +967,6 @@ namespace CyreZo
 			this.threadNDIS = new System.Threading.Thread(new System.Threading.ThreadStart(this.RunNDISProcesses));	
 			this.threadNDIS.IsBackground = true;
 
-            this.bugHandler = BugsHandler.getHandler();
             this.bugHandler = BugsHandler.Instance;
             			
 			this.currentNetwork = null;
@@ -1129,7 +1113,6 @@ namespace CyreZo
 					else
 						enWep = true;
 
-					strMacAddr = wlanProfile.EncryptionInformation.Key;
 					// length carries the NDIS authentication mode's numeric value into
 					// WLANSetWEPKey.
 					length = (int)enAuthenticationMode;
@@ -1137,7 +1120,7 @@ namespace CyreZo
 					// When encryption is unavailable, no key is set and the SSID step runs
 					// directly.
 					if ((wlanProfile.SecurityInformation.DataEncryption == WLANDataEncr.encrUnavailable) ||
-						(NDISApi.WLANSetWEPKey(strMacAddr, (int)wlanProfile.EncryptionInformation.KeyIndex, ref length, ref ssidLength, enWep) == NDISStatus.SUCCESS))
+						(NDISApi.WLANSetWEPKey(wlanProfile.EncryptionInformation.Key, (int)wlanProfile.EncryptionInformation.KeyIndex, ref length, ref ssidLength, enWep) == NDISStatus.SUCCESS))
 					{
 						strValue = wlanProfile.GeneralInformation.SSID;
 						length = strValue.Length;
@@ -1175,10 +1158,6 @@ namespace CyreZo
 							// network that is missing from the last scan makes Connect fail and
 							// disconnect.
 							this.setCurrentNetwork(strMacAddr);
-							
-							if (this.currentNetwork != null)
-								this.currentNetwork.State = NetworkStateType.stateUnassociated;
-							setCurrentNetwork(strMacAddr);
 							if (this.currentNetwork != null)
 							{
 								this.currentNetwork.State = NetworkStateType.stateAssociated;
@@ -1303,7 +1282,7 @@ namespace CyreZo
 				{
 					string strSSID;
 					int length;
-					NDISStatus status, status1;
+					NDISStatus status;
 
 					lock (this)
 					{
@@ -1319,8 +1298,8 @@ namespace CyreZo
 							}
 							else
 							{
-								status1 = NDISApi.WLANDisassociate();
-								if (status1 == NDISStatus.SUCCESS)
+								status = NDISApi.WLANDisassociate();
+								if (status == NDISStatus.SUCCESS)
 									enabled = false;
 							}
 						}
@@ -1656,9 +1635,6 @@ namespace CyreZo
 			{
 				this.bugHandler.Log(ex, "CyreZo");
 			}
-			finally
-			{
-			}
 			return isPaused;
 		}
 
@@ -1685,9 +1661,6 @@ namespace CyreZo
 			catch (Exception ex)
 			{
 				this.bugHandler.Log(ex, "CyreZo");
-			}
-			finally
-			{
 			}
 			return isResumed;
 		}

@@ -27,11 +27,6 @@ namespace ZMUtilities
 			}
 		}
 
-		public static BugsHandler getHandler()
-		{
-			return instance;
-		}
-
 		#region Log
 		public void Log(LogInfoLevel level, string message)
 		{
