@@ -1097,14 +1097,14 @@ namespace CyreZo
 					else
                         enAuthenticationMode = NDIS_802_11_AUTHENTICATION_MODE.Ndis802_11AuthModeOpen;
 					
-					// ssidLength is reused here as the WEP status passed to WLANSetWEPKey: 0 means
-					// enabled and 1 means disabled. Any unknown setting counts as disabled.
+					// ssidLength is reused here as the WEP status passed to WLANSetWEPKey. Any
+					// unknown setting counts as disabled.
 					if (wlanProfile.SecurityInformation.DataEncryption == WLANDataEncr.encrUnavailable)
-						ssidLength = 1; //Ndis802_11WEPDisabled;
+						ssidLength = (int)NDIS_802_11_WEP_STATUS.Ndis802_11WEPDisabled;
 					else if (wlanProfile.SecurityInformation.DataEncryption == WLANDataEncr.encrAvailable)
-						ssidLength = 0; //Ndis802_11WEPEnabled;
+						ssidLength = (int)NDIS_802_11_WEP_STATUS.Ndis802_11WEPEnabled;
 					else
-						ssidLength = 1; //Ndis802_11WEPDisabled;
+						ssidLength = (int)NDIS_802_11_WEP_STATUS.Ndis802_11WEPDisabled;
 					
 					// An ASCII key is passed with enWep false; every other key type is passed with
 					// true.
