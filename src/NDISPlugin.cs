@@ -1567,12 +1567,12 @@ namespace CyreZo
 
 							this.SetNetworksNull();
 
-							// The bit test is nonzero for a running thread, so stopThread is only
-							// called when the Running flag is not set.
-							if (((int)this.threadNDIS.ThreadState & (int)ThreadState.Running) == 0)
+							// ThreadState.Running is 0, so this bit test is always 0 and stopThread
+							// is always called.
+							if ((this.threadNDIS.ThreadState & ThreadState.Running) == 0)
 								this.stopThread();
 							
-							if (((int)this.threadNDIS.ThreadState & (int)ThreadState.Unstarted) != (int)ThreadState.Unstarted)
+							if ((this.threadNDIS.ThreadState & ThreadState.Unstarted) != ThreadState.Unstarted)
 							{
 								this.shutdownDevice.Set();
 								if(!this.threadNDIS.Join(5000))
