@@ -320,25 +320,25 @@ namespace CyreZo
 			{
 				IntPtr APListPtr =  IntPtr.Zero;
 				IntPtr APListStart;
-				int uintSize;
+				int numOfAPs;
 				NDISStatus ndisStatus;
 				AccessPointList accesspointlist;
 
 				lock(this)
 				{
-					ndisStatus = NDISApi.WLANGetAPList(out APListPtr, out uintSize);
+					ndisStatus = NDISApi.WLANGetAPList(out APListPtr, out numOfAPs);
 				}
 				APListStart = APListPtr;
 
-				this.bugHandler.Log(LogInfoLevel.DEBUGINFO, "Get list of AP : "+uintSize.ToString(), "NDIS");
+				this.bugHandler.Log(LogInfoLevel.DEBUGINFO, "Get list of AP : "+numOfAPs.ToString(), "NDIS");
 				if(ndisStatus == NDISStatus.SUCCESS)
 				{
 					// The array has one slot for each AP the driver reported. If a record fails to
 					// marshal, the catch below leaves the remaining slots null.
-					networks = new WLANNetwork[uintSize];
+					networks = new WLANNetwork[numOfAPs];
 					try
 					{
-						for(int i=0;i<uintSize;i++)
+						for(int i=0;i<numOfAPs;i++)
 						{
 							accesspointlist = new AccessPointList();
 							Marshal.PtrToStructure(APListPtr,accesspointlist);
@@ -506,19 +506,19 @@ namespace CyreZo
 
 		void getIfTable(string strPattern, out uint uintSent, out uint uintRecd)
 		{
-			uint dwPhysAddrLen		= 0;  
+			uint dwTableSize		= 0;  
 			
 			uintRecd = uintSent = 0;
 			
 			try
 			{
 				// The first call, given a null buffer, only reports the table size needed in
-				// dwPhysAddrLen; the second call fills a buffer of that size.
-				Win32Lib.GetIfTable(IntPtr.Zero, ref dwPhysAddrLen, false);
+				// dwTableSize; the second call fills a buffer of that size.
+				Win32Lib.GetIfTable(IntPtr.Zero, ref dwTableSize, false);
 
-				IntPtr hBuffer = Marshal.AllocHGlobal((int)dwPhysAddrLen); 
+				IntPtr hBuffer = Marshal.AllocHGlobal((int)dwTableSize); 
 
-				Win32Lib.GetIfTable(hBuffer, ref dwPhysAddrLen, false);
+				Win32Lib.GetIfTable(hBuffer, ref dwTableSize, false);
 
 				int iNoOfEntry = Marshal.ReadInt32(hBuffer);   // # of rows in the table
 				// The table begins with a 4-byte row count, followed by the MIB_IFROW rows.
@@ -566,14 +566,14 @@ namespace CyreZo
 		{
             try
             {
-                uint intSent, intRecd;
+                uint uintSent, uintRecd;
 
-                getIfTable(this.device.DescriptiveName, out intSent, out intRecd);
+                getIfTable(this.device.DescriptiveName, out uintSent, out uintRecd);
 
                 // A counter above int.MaxValue becomes negative here, so it fails the "> -1" check
                 // in the polling loop.
-                sent = (int)intSent;
-                recd = (int)intRecd;
+                sent = (int)uintSent;
+                recd = (int)uintRecd;
             }
             catch(Exception ex)
             {
@@ -1050,7 +1050,7 @@ namespace CyreZo
 			WLANProfile wlanProfile;
 			string strMacAddr;
 			
-			bool enWep = false;
+			bool isHexKey = false;
 			string strValue="";
 			NDIS_802_11_NETWORK_INFRASTRUCTURE enNetworkMode = NDIS_802_11_NETWORK_INFRASTRUCTURE.Ndis802_11AutoUnknown;   
 			NDIS_802_11_AUTHENTICATION_MODE enAuthenticationMode; 
@@ -1106,12 +1106,12 @@ namespace CyreZo
 					else
 						ssidLength = (int)NDIS_802_11_WEP_STATUS.Ndis802_11WEPDisabled;
 					
-					// An ASCII key is passed with enWep false; every other key type is passed with
+					// An ASCII key is passed with isHexKey false; every other key type is passed with
 					// true.
 					if (wlanProfile.EncryptionInformation.KeyType == WLANKeyType.keyAscii)
-						enWep = false;
+						isHexKey = false;
 					else
-						enWep = true;
+						isHexKey = true;
 
 					// length carries the NDIS authentication mode's numeric value into
 					// WLANSetWEPKey.
@@ -1120,7 +1120,7 @@ namespace CyreZo
 					// When encryption is unavailable, no key is set and the SSID step runs
 					// directly.
 					if ((wlanProfile.SecurityInformation.DataEncryption == WLANDataEncr.encrUnavailable) ||
-						(NDISApi.WLANSetWEPKey(wlanProfile.EncryptionInformation.Key, (int)wlanProfile.EncryptionInformation.KeyIndex, ref length, ref ssidLength, enWep) == NDISStatus.SUCCESS))
+						(NDISApi.WLANSetWEPKey(wlanProfile.EncryptionInformation.Key, (int)wlanProfile.EncryptionInformation.KeyIndex, ref length, ref ssidLength, isHexKey) == NDISStatus.SUCCESS))
 					{
 						strValue = wlanProfile.GeneralInformation.SSID;
 						length = strValue.Length;
