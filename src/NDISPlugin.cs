@@ -1120,7 +1120,7 @@ namespace CyreZo
 					// When encryption is unavailable, no key is set and the SSID step runs
 					// directly.
 					if ((wlanProfile.SecurityInformation.DataEncryption == WLANDataEncr.encrUnavailable) ||
-						(NDISApi.WLANSetWEPKey(wlanProfile.EncryptionInformation.Key, (int)wlanProfile.EncryptionInformation.KeyIndex, ref length, ref ssidLength, isHexKey) == NDISStatus.SUCCESS))
+						(NDISApi.WLANSetWEPKey(wlanProfile.EncryptionInformation.Key, wlanProfile.EncryptionInformation.KeyIndex, ref length, ref ssidLength, isHexKey) == NDISStatus.SUCCESS))
 					{
 						strValue = wlanProfile.GeneralInformation.SSID;
 						length = strValue.Length;
@@ -1128,7 +1128,7 @@ namespace CyreZo
 						if (NDISApi.WLANSetSSId(ref strValue, ref length) == NDISStatus.SUCCESS)
 						{
 							// set tcp/ip settings
-							setNetworkSettings(((WLANProfile)profile).GeneralInformation.TCPIPInformation);
+							setNetworkSettings(wlanProfile.GeneralInformation.TCPIPInformation);
 
 							Thread.Sleep(3000);
 							
